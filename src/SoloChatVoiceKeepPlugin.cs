@@ -90,7 +90,7 @@ namespace SoloChatVoiceKeep
             {
                 // Removes every patch made under this Harmony id; SoloTtsController is then never
                 // added.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 ModLog.LogError("[Fatal] ChatManager.Update Transpiler 未按预期挂载，已整体卸载本模组：" + ChatManagerUpdatePatch.FailureReason);
                 return;
             }
