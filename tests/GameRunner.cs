@@ -22,6 +22,9 @@ public static class GameRunner
         Startup = output.ToString();
     }
 
+    /// <summary>All that was printed so far.</summary>
+    public static string Log => output.ToString();
+
     /// <summary>What the host printed while it started and loaded the plugins.</summary>
     public static string Startup { get; }
 

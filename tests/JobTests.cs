@@ -51,8 +51,9 @@ public class JobTests
         Assert.Equal("", Status(text, "sent"));
         Assert.Equal("Inactive", Status(text, "chat"));
 
+        int mark = Log.Length;
         PlayerAvatar.instance.ChatMessageSpeak("", false);
-        text = Solo("wait 0.2");
+        text = Log.Substring(mark) + Then("wait 0.2");
         Assert.DoesNotContain("SpeakNow", text);
         Assert.DoesNotContain("Exception", text);
         Assert.Equal("False", Status(text, "soloVoicePlaying"));
