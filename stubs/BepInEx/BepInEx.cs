@@ -185,8 +185,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static GameObject ManagerObject { get; private set; }
-
         /// <summary>Loads every DLL in BepInEx/plugins and adds each [BepInPlugin] class to one manager object.</summary>
         public static void Start()
         {
@@ -198,7 +196,7 @@ namespace BepInEx.Bootstrap
                 string file = files.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == new AssemblyName(args.Name).Name);
                 return file == null ? null : Assembly.LoadFrom(file);
             };
-            ManagerObject = new GameObject("BepInEx_Manager");
+            var manager = new GameObject("BepInEx_Manager");
             foreach (string file in files)
             {
                 foreach (Type type in Assembly.LoadFrom(file).GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
@@ -211,7 +209,7 @@ namespace BepInEx.Bootstrap
                     log.LogInfo("Loading [" + info.Name + " " + info.Version + "]");
                     try
                     {
-                        ManagerObject.AddComponent(type);
+                        manager.AddComponent(type);
                     }
                     catch (Exception ex)
                     {

@@ -336,7 +336,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Return = 13,
         T = 116,
         V = 118,
