@@ -34,10 +34,7 @@ namespace BepInEx
     {
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
-
-        public string ProcessName { get; }
     }
 
     public static class Paths
@@ -161,12 +158,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info", data);
 
@@ -176,7 +173,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
+            Console.WriteLine("[" + level.PadRight(7) + ":" + sourceName.PadLeft(10) + "] " + data);
         }
     }
 }

@@ -38,11 +38,7 @@ namespace UnityEngine
                 return;
             }
             obj.destroyed = true;
-            if (obj is Component component)
-            {
-                component.gameObject.components.Remove(component);
-            }
-            else if (obj is GameObject gameObject)
+            if (obj is GameObject gameObject)
             {
                 GameObject.live.Remove(gameObject);
                 foreach (Component c in gameObject.components)
