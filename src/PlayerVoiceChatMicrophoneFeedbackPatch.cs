@@ -170,19 +170,20 @@ namespace SoloChatVoiceKeep
 
         /// <summary>
         /// Starts the default device looping at one second and 44100 Hz, then plays it through the
-        /// voice AudioSource as 2D sound at full volume. If a loop is already running, nothing
-        /// happens. If the start fails, micActive stays false, so the next frame tries again.
+        /// voice AudioSource as 2D sound at full volume. If a loop is already running on this
+        /// source, nothing happens; a new source, as after a level reload, gets the running clip.
+        /// If the start fails, micActive stays false, so the next frame tries again.
         /// </summary>
         private static void EnsureMic(AudioSource audioSource)
         {
-            if (micActive && micClip != null)
+            if (micActive && micClip != null && audioSource.clip == micClip)
             {
                 return;
             }
 
             string device = null;
 
-            AudioClip clip = Microphone.Start(device, true, 1, 44100);
+            AudioClip clip = micActive && micClip != null ? micClip : Microphone.Start(device, true, 1, 44100);
             if (clip == null)
             {
                 if ((Time.time - lastLog) > 2f)

@@ -125,6 +125,8 @@ public class JobTests
         Assert.Equal("True", Status(text, "micLoop"));
         Assert.Equal(0.4f, Number(text, "clipLoudness"), 3);
         Assert.True(Number(text, "jaw") < 0f);
+        // A reloaded level's new voice chat plays the running loop too.
+        Assert.Equal("True", Status(Then("solo", "wait 0.2"), "micLoop"));
 
         text = Solo("mic " + Wav(0.1f), "hold V", "wait 1", "release V", "wait 0.1");
         Assert.Contains("[MIC] microphone loop stopped", text);
