@@ -176,7 +176,7 @@ namespace SoloChatVoiceKeep
 
         /// <summary>
         /// Returns true even when the voice is not ready yet. The message is then kept as pending
-        /// and creation is started.
+        /// and creation is started; if creation fails right away, false is returned instead.
         /// </summary>
         private bool QueueOrSpeak(PlayerAvatar avatar, string message, bool crouching)
         {
@@ -209,7 +209,7 @@ namespace SoloChatVoiceKeep
                 StartCoroutine(CreateNativeVoice(avatar));
             }
 
-            return true;
+            return !_resourceFailureLogged;
         }
 
         private IEnumerator CreateNativeVoice(PlayerAvatar avatar)
