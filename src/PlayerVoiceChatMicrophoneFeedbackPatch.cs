@@ -55,9 +55,9 @@ namespace SoloChatVoiceKeep
                     }
                     SoloChatVoiceKeepPlugin.Diag("[MIC] diag gm=" + gm + " audioNull=" + (___audioSource == null) + " recorderNull=" + (___recorder == null) + " isSpeaking=" + SoloTtsController.IsSpeaking);
                 }
-                catch (System.Exception ex2)
+                catch (System.Exception ex)
                 {
-                    SoloChatVoiceKeepPlugin.ModLog.LogError("[MIC] diag error: " + ex2.Message);
+                    SoloChatVoiceKeepPlugin.ModLog.LogError("[MIC] diag error: " + ex.Message);
                 }
             }
 
@@ -76,7 +76,7 @@ namespace SoloChatVoiceKeep
                 return;
             }
 
-            bool mute = false;
+            bool transmitting = false;
 
             if (___recorder != null)
             {
@@ -89,26 +89,26 @@ namespace SoloChatVoiceKeep
 
                 if (transmitEnabledProp != null)
                 {
-                    // mute is true when TransmitEnabled is set. Holding V below has the same
+                    // transmitting follows TransmitEnabled. Holding V below has the same
                     // effect.
-                    mute = (bool)transmitEnabledProp.GetValue(___recorder, null);
+                    transmitting = (bool)transmitEnabledProp.GetValue(___recorder, null);
                 }
             }
 
-            bool mDown = false;
-            try { mDown = Input.GetKey(KeyCode.V); }
-            catch (System.Exception mex)
+            bool vKeyDown = false;
+            try { vKeyDown = Input.GetKey(KeyCode.V); }
+            catch (System.Exception ex)
             {
-                mDown = false;
+                vKeyDown = false;
                 // Logged at most once every 5 seconds so a failing GetKey does not flood the log.
                 if ((Time.time - lastLog) > 5f)
                 {
                     lastLog = Time.time;
-                    SoloChatVoiceKeepPlugin.ModLog.LogError("[MIC] Input.GetKey failed: " + mex.Message);
+                    SoloChatVoiceKeepPlugin.ModLog.LogError("[MIC] Input.GetKey failed: " + ex.Message);
                 }
             }
 
-            if (mute || mDown)
+            if (transmitting || vKeyDown)
             {
                 if (___audioSource != null)
                 {
@@ -284,7 +284,7 @@ namespace SoloChatVoiceKeep
             {
             }
 
-            bool mute = false;
+            bool transmitting = false;
             if (recorder != null)
             {
                 if (transmitEnabledProp == null)
@@ -293,15 +293,15 @@ namespace SoloChatVoiceKeep
                 }
                 if (transmitEnabledProp != null)
                 {
-                    mute = (bool)transmitEnabledProp.GetValue(recorder, null);
+                    transmitting = (bool)transmitEnabledProp.GetValue(recorder, null);
                 }
             }
 
-            bool mDown = false;
-            try { mDown = Input.GetKey(KeyCode.V); }
+            bool vKeyDown = false;
+            try { vKeyDown = Input.GetKey(KeyCode.V); }
             catch (System.Exception) { }
 
-            if (mute || mDown)
+            if (transmitting || vKeyDown)
             {
                 if (audioSource != null)
                 {

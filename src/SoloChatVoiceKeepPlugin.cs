@@ -388,7 +388,7 @@ namespace SoloChatVoiceKeep
             AccessTools.Field(typeof(ChatManager), "textMeshFetched");
 
         // Diag: call counter used to rate-limit the diag lines.
-        private static int frame = 0;
+        private static int logCounter = 0;
 
         // In solo, hand ChatManager the local PlayerAvatar and mark the avatar and
         // text mesh as fetched before the original body runs.
@@ -417,7 +417,7 @@ namespace SoloChatVoiceKeep
                 {
                     // Counts prefix calls while diag is on, so the first call logs and then every
                     // 120th.
-                    if (frame++ % 120 == 0)
+                    if (logCounter++ % 120 == 0)
                     {
                         SoloChatVoiceKeepPlugin.Diag(
                             "[Diag:Important] injected pa+tmf=true");
@@ -426,7 +426,7 @@ namespace SoloChatVoiceKeep
             }
             else if (SoloChatVoiceKeepPlugin.DiagEnabled)
             {
-                if (frame++ % 120 == 0)
+                if (logCounter++ % 120 == 0)
                 {
                     SoloChatVoiceKeepPlugin.Diag(
                         "[Diag:Important] PlayerAvatar.instance IS NULL");
@@ -467,10 +467,10 @@ namespace SoloChatVoiceKeep
                 // null and the lookup repeats on each call, leaving the focus bypass inactive.
                 if (hasAnyFocusField == null)
                 {
-                    System.Type focusSysType = AccessTools.TypeByName("MenuLib.MonoBehaviors.REPOInputStringSystem, MenuLib");
-                    if (focusSysType != null)
+                    System.Type inputStringSystemType = AccessTools.TypeByName("MenuLib.MonoBehaviors.REPOInputStringSystem, MenuLib");
+                    if (inputStringSystemType != null)
                     {
-                        hasAnyFocusField = AccessTools.Field(focusSysType, "hasAnyFocus");
+                        hasAnyFocusField = AccessTools.Field(inputStringSystemType, "hasAnyFocus");
                     }
                 }
                 if (hasAnyFocusField != null)
@@ -494,7 +494,7 @@ namespace SoloChatVoiceKeep
                     lastLog = now;
 
                     bool noText = SemiFunc.NoTextInputsActive();
-                    bool inputDown7 = SemiFunc.InputDown(InputKey.Chat);
+                    bool chatKeyDown = SemiFunc.InputDown(InputKey.Chat);
 
                     // Reflect MenuManager.currentMenuPage.menuPageIndex (MenuPageIndex enum).
                     string menuPageStr = "null";
@@ -519,7 +519,7 @@ namespace SoloChatVoiceKeep
                     SoloChatVoiceKeepPlugin.Diag(
                         "[Diag:StateInactive] hasAnyFocus=" + hasAnyFocus
                         + " noText=" + noText
-                        + " inputDown7=" + inputDown7
+                        + " inputDown7=" + chatKeyDown
                         + " menuPage=" + menuPageStr);
                 }
             }
@@ -870,13 +870,13 @@ namespace SoloChatVoiceKeep
                     {
                         if (VcAudioSourceField != null && VcAudioSourceField.GetValue(voiceChat) == null)
                         {
-                            UnityEngine.AudioSource player =
+                            UnityEngine.AudioSource audioSource =
                                 voiceChat.gameObject.GetComponent<UnityEngine.AudioSource>();
-                            if (player == null)
+                            if (audioSource == null)
                             {
-                                player = voiceChat.gameObject.AddComponent<UnityEngine.AudioSource>();
+                                audioSource = voiceChat.gameObject.AddComponent<UnityEngine.AudioSource>();
                             }
-                            VcAudioSourceField.SetValue(voiceChat, player);
+                            VcAudioSourceField.SetValue(voiceChat, audioSource);
                         }
                         if (VcAudioSourceField != null)
                         {
@@ -914,14 +914,14 @@ namespace SoloChatVoiceKeep
             bool driven = false;
             try
             {
-                GameObject objectToRotateObj = null;
+                GameObject objectToRotate = null;
                 try
                 {
-                    objectToRotateObj = (GameObject)ObjectToRotateField.GetValue(__instance);
+                    objectToRotate = (GameObject)ObjectToRotateField.GetValue(__instance);
                 }
                 catch (Exception) { }
 
-                if (objectToRotateObj != null)
+                if (objectToRotate != null)
                 {
                     float loudness = 0f;
                     float overrideNoTalkTimer = 0f;
@@ -961,9 +961,9 @@ namespace SoloChatVoiceKeep
                     // Quaternion.Slerp clamps t to [0,1], and t = 100 * deltaTime. At 60 fps
                     // (deltaTime about 0.0167) t is about 1.67, so the jaw snaps to the target. At
                     // 200 fps t is 0.5, so it moves halfway per frame.
-                    objectToRotateObj.transform.localRotation =
+                    objectToRotate.transform.localRotation =
                         UnityEngine.Quaternion.Slerp(
-                            objectToRotateObj.transform.localRotation,
+                            objectToRotate.transform.localRotation,
                             UnityEngine.Quaternion.Euler(localRotation, 0f, 0f),
                             100f * UnityEngine.Time.deltaTime);
                     driven = true;
