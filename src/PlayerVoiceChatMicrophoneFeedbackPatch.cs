@@ -147,10 +147,9 @@ namespace SoloChatVoiceKeep
                             ___clipLoudness = loudness;
                             ___clipLoudnessNoTTS = loudness;
 
-                            float diagNow = Time.time;
-                            if (SoloChatVoiceKeepPlugin.DiagEnabled && (diagNow - lastLog) > 0.5f)
+                            if (SoloChatVoiceKeepPlugin.DiagEnabled && (now - lastLog) > 0.5f)
                             {
-                                lastLog = diagNow;
+                                lastLog = now;
                                 SoloChatVoiceKeepPlugin.Diag("[MIC] speaking loud=" + loudness.ToString("F4") + " pos=" + Microphone.GetPosition(null) + " samples=" + sampleBuf.Length);
                             }
 

@@ -105,7 +105,7 @@ namespace SoloChatVoiceKeep
                 patchCount++;
                 ModLog.LogInfo("[Diag] Patched: " + m.DeclaringType.Name + "." + m.Name);
             }
-            ModLog.LogInfo("SoloChatVoiceKeep 0.1.5 loaded (Enabled=" + Enabled + ") patches=" + patchCount);
+            ModLog.LogInfo(PluginName + " " + PluginVersion + " loaded (Enabled=" + Enabled + ") patches=" + patchCount);
         }
     }
 
@@ -159,7 +159,7 @@ namespace SoloChatVoiceKeep
                         .Field(typeof(ChatManager), "chatState")
                         .GetValue(__instance);
                     SoloChatVoiceKeepPlugin.Diag(
-                        "[Diag:Update] state=" + chatState.ToString());
+                        "[Diag:Update] state=" + chatState);
                 }
                 catch (Exception ex)
                 {
@@ -467,7 +467,7 @@ namespace SoloChatVoiceKeep
                 // null and the lookup repeats on each call, leaving the focus bypass inactive.
                 if (hasAnyFocusField == null)
                 {
-                    System.Type inputStringSystemType = AccessTools.TypeByName("MenuLib.MonoBehaviors.REPOInputStringSystem, MenuLib");
+                    Type inputStringSystemType = AccessTools.TypeByName("MenuLib.MonoBehaviors.REPOInputStringSystem, MenuLib");
                     if (inputStringSystemType != null)
                     {
                         hasAnyFocusField = AccessTools.Field(inputStringSystemType, "hasAnyFocus");
@@ -687,13 +687,12 @@ namespace SoloChatVoiceKeep
                 cachedVoiceChat = vc;
             }
 
-            PlayerVoiceChat voiceChat = cachedVoiceChat;
-            if (voiceChat == null)
+            if (cachedVoiceChat == null)
             {
                 return;
             }
 
-            VoiceChatField.SetValue(__instance, voiceChat);
+            VoiceChatField.SetValue(__instance, cachedVoiceChat);
             if (VoiceChatFetchedField != null)
             {
                 VoiceChatFetchedField.SetValue(__instance, true);
@@ -831,7 +830,6 @@ namespace SoloChatVoiceKeep
 
 
             // If playerAvatarVisuals.playerAvatarMenu.worldAvatar is set, let the original Update run.
-            bool isWorldAvatar = false;
             try
             {
                 object visualsObj = VisualsField != null ? VisualsField.GetValue(__instance) : null;
@@ -844,8 +842,7 @@ namespace SoloChatVoiceKeep
                         FieldInfo worldAvatarField = AccessTools.Field(menuObj.GetType(), "worldAvatar");
                         if (worldAvatarField != null)
                         {
-                            isWorldAvatar = (bool)worldAvatarField.GetValue(menuObj);
-                            if (isWorldAvatar)
+                            if ((bool)worldAvatarField.GetValue(menuObj))
                             {
                                 // The avatar and voiceChat fields have already been filled above
                                 // and stay set for the original Update.
@@ -870,11 +867,11 @@ namespace SoloChatVoiceKeep
                     {
                         if (VcAudioSourceField != null && VcAudioSourceField.GetValue(voiceChat) == null)
                         {
-                            UnityEngine.AudioSource audioSource =
-                                voiceChat.gameObject.GetComponent<UnityEngine.AudioSource>();
+                            AudioSource audioSource =
+                                voiceChat.gameObject.GetComponent<AudioSource>();
                             if (audioSource == null)
                             {
-                                audioSource = voiceChat.gameObject.AddComponent<UnityEngine.AudioSource>();
+                                audioSource = voiceChat.gameObject.AddComponent<AudioSource>();
                             }
                             VcAudioSourceField.SetValue(voiceChat, audioSource);
                         }
@@ -956,16 +953,16 @@ namespace SoloChatVoiceKeep
                         // angle. For example, loudness 0.1 with maxRotationAngle 45 gives t 0.4
                         // and -18 degrees. Below 0.005, or while the no-talk timer is positive,
                         // the target is 0, which closes the mouth.
-                        localRotation = UnityEngine.Mathf.Lerp(0f, 0f - maxRotationAngle, loudness * 4f);
+                        localRotation = Mathf.Lerp(0f, -maxRotationAngle, loudness * 4f);
                     }
                     // Quaternion.Slerp clamps t to [0,1], and t = 100 * deltaTime. At 60 fps
                     // (deltaTime about 0.0167) t is about 1.67, so the jaw snaps to the target. At
                     // 200 fps t is 0.5, so it moves halfway per frame.
                     objectToRotate.transform.localRotation =
-                        UnityEngine.Quaternion.Slerp(
+                        Quaternion.Slerp(
                             objectToRotate.transform.localRotation,
-                            UnityEngine.Quaternion.Euler(localRotation, 0f, 0f),
-                            100f * UnityEngine.Time.deltaTime);
+                            Quaternion.Euler(localRotation, 0f, 0f),
+                            100f * Time.deltaTime);
                     driven = true;
                 }
             }

@@ -282,7 +282,7 @@ namespace SoloChatVoiceKeep
             }
 
             // Build the TTS object under this persistent component.
-            var ttsObject = UnityEngine.Object.Instantiate(prefabVoice.TTSprefab, base.transform);
+            var ttsObject = UnityEngine.Object.Instantiate(prefabVoice.TTSprefab, transform);
             ttsObject.name = "Solo Chat Vanilla TTS";
             ttsObject.transform.localPosition = Vector3.zero;
             ttsObject.transform.localRotation = Quaternion.identity;
